@@ -74,9 +74,9 @@ td:first-child,th:first-child{text-align:left}.ind{border-color:rgba(245,158,11,
         foreach (var f in r.Findings)
         {
             var where = string.Join(", ", f.Spans.Select(s => RuleEngine.Clock(s.StartT) + "–" + RuleEngine.Clock(s.EndT) + (s.NearMarker ? Localization.Texts.T("report.nearMarker") : "")));
-            // Severity only picks the border colour class. Indicator findings are amber,
+            // Severity only picks the border colour class. Indication findings are amber,
             // everything else is neutral.
-            b.Append($"<div class=\"card {(f.Severity == Severity.Indicator ? "ind" : "info")}\"><b>{E(f.Title)}</b>" +
+            b.Append($"<div class=\"card {(f.Severity == Severity.Indication ? "ind" : "info")}\"><b>{E(f.Title)}</b>" +
                      $"<div>{E(f.Text)}</div><div class=muted>{E(where)}</div></div>");
         }
 

@@ -33,7 +33,7 @@ public static class RuleEngine
 
         var roles = SensorRoles.Resolve(sensors);
         var f = new List<Finding>();
-        bool load = config.Load != ExpectedLoad.None;
+        bool load = config.Load != LoadKind.None;
         double maxClock = 0;
 
         double? CpuClockMean(Sample s)
@@ -163,7 +163,7 @@ public static class RuleEngine
                 f.Add(new Finding("targetGone", Severity.Indication,
                     Texts.T("rule.targetGone.title", tgt.Name),
                     Texts.T("rule.targetGone.text", Clock(s.T)), new[]
-                    { new FindingSpan(s.T, s.T, null, null, NearMarker(s.T, s.T, markers)) }));
+                    { new FindingSpan(s.T, s.T, null, null, NearMarker(s.T, s.T, markers)) }, false));
                 break;
             }
         }
@@ -181,7 +181,7 @@ public static class RuleEngine
                 f.Add(new Finding("markerNoCause", Severity.Indication,
                     Texts.T("rule.marker.title", m.Index, Clock(m.T)),
                     Texts.T("rule.marker.text"), new[]
-                    { new FindingSpan(m.T, m.T, null, null, true) }));
+                    { new FindingSpan(m.T, m.T, null, null, true) }, false));
         }
 
         return (f, Conclusion(f));

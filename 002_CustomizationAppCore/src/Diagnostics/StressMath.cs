@@ -66,11 +66,11 @@ public static class StressMath
     public static double SafetyLimitC(double cpuTempWarnC) => Math.Min(cpuTempWarnC + 5, 100);
 
     /// <summary>
-    /// A thermal run may take 30 minutes; without a CPU temperature sensor CPU runs stop after 2
+    /// A run without load may take 30 minutes; without a CPU temperature sensor CPU runs stop after 2
     /// minutes.
     /// </summary>
     public static int MaxDurationS(LoadKind load, bool hasCpuTemp) =>
-        load == LoadKind.Thermal ? 1800 : (hasCpuTemp ? 600 : 120);
+        load == LoadKind.None ? 1800 : (hasCpuTemp ? 600 : 120);
 
     /// Thread-Anzahl aus den logischen Prozessoren.
     public static int Threads(LoadKind load, int logicalCores) => load switch

@@ -117,15 +117,15 @@ public sealed partial class DiagnosisService
             // _finishing is checked too: a previous run may still be saving after its recorder is
             // already cleared.
             if (_rec != null || _finishing) throw new InvalidOperationException(Texts.T("diag.alreadyRunning"));
-            // A lag complaint needs a target program to sample.
-            if (config.Complaint == Complaint.Lag && config.Target == null) throw new ArgumentException(Texts.T("diag.chooseProgram"));
+            // A program complaint needs a target program to sample.
+            if (config.Complaint == Complaint.Program && config.Target == null) throw new ArgumentException(Texts.T("diag.chooseProgram"));
 
             var hasTemp = HasCpuTemp();
             var maxDur = StressMath.MaxDurationS(config.Load, hasTemp);
             config = config with
             {
                 // Los idle-meten meet gewoon de stand zolang jij niets doet; max 30 min.
-                DurationS = config.DurationS is { } d ? Math.Clamp(d, 10, maxDur) : (config.Load == LoadKind.Idle ? null : maxDur),
+                DurationS = config.DurationS is { } d ? Math.Clamp(d, 10, maxDur) : (config.Load == LoadKind.None ? null : maxDur),
                 Name = string.IsNullOrWhiteSpace(config.Name) ? Texts.T("diag.defaultName", _time.GetLocalNow().ToString("dd-MM HH:mm")) : config.Name.Trim(),
                 Note = config.Note?.Trim() ?? "",
             };
@@ -234,8 +234,8 @@ public sealed partial class DiagnosisService
             var limit = _rec.Config.DurationS ?? 1800;
             // Stops half a second early so a tick that lands just short of the limit ends the run;
             // with a 60 s limit, any tick at 59 500 ms or later stops it. A run whose stress load
-            // was cut off for heat is saved as Aborted, not Completed.
-            if (t >= limit * 1000 - 500) { stopNow = true; statusAtStop = _stressAbortIndex != null ? DiagnosisStatus.Aborted : DiagnosisStatus.Completed; }
+            // was cut off for heat is saved as StressAborted, not Completed.
+            if (t >= limit * 1000 - 500) { stopNow = true; statusAtStop = _stressAbortIndex != null ? DiagnosisStatus.StressAborted : DiagnosisStatus.Completed; }
             Tooltip?.Invoke(Texts.T("diag.tooltip", RuleEngine.Clock(t)));
         }
         // PostState and Finish run outside the lock: Finish takes the lock itself, and saving to
@@ -325,7 +325,7 @@ public sealed partial class DiagnosisService
         var settings = _settings();
         var thresholds = new RuleThresholds(settings.CpuTempWarnC, settings.GpuTempWarnC);
         var (findings, conclusion) = RuleEngine.Evaluate(config, sensors, samples, markers, thresholds, Environment.ProcessorCount);
-        var stress = config.Load == LoadKind.Idle ? null
+        var stress = config.Load == LoadKind.None ? null
             : StressMath.Result(config.Load, threads, sensors, samples, settings.CpuTempWarnC, abortIndex, abortReason);
         var stats = SummaryCalculator.Calculate(sensors, samples, thresholds, stress);
         var details = DetailsBuilder.Build(config, status, sensors, samples, EnvironmentProbe.Read(_etwRunning()), EnvironmentProbe.Pc(_latest()), overhead);
@@ -435,7 +435,7 @@ public sealed partial class DiagnosisService
                 _bridge.Post("processList", new
                 {
                     Items = _processes.ListForPicker().Where(p => p.Name != OwnName)
-                        .Select(p => new { p.Pid, p.Name, p.Ram, p.Cpu, p.Elevated })
+                        .Select(p => new { p.Pid, p.Name, p.StartUnixMs, p.CpuPercent, p.HasWindow })
                 });
                 return true;
 
@@ -459,8 +459,8 @@ public sealed partial class DiagnosisService
         {
             Elevated = Environment.IsPrivilegedProcess,
             HasCpuTemp = hasTemp,
-            MaxIdleS = StressMath.MaxDurationS(LoadKind.Idle, hasTemp),
-            MaxStressS = StressMath.MaxDurationS(LoadKind.Cpu, hasTemp),
+            MaxIdleS = StressMath.MaxDurationS(LoadKind.None, hasTemp),
+            MaxStressS = StressMath.MaxDurationS(LoadKind.CpuFull, hasTemp),
             OnBattery = EnvironmentProbe.OnBattery(),
         });
     }
@@ -481,7 +481,7 @@ public sealed partial class DiagnosisService
                 double? R(int? i) => i is { } v && v < latest.Count ? latest[v].Value : null;
                 var primaryGpu = roles.Gpus.FirstOrDefault(g => g.HardwareId == roles.PrimaryGpuId);
                 var clocks = roles.CpuClocks.Select(i => latest[i].Value).Where(v => v is not null).Select(v => v!.Value).ToList();
-                var pingMs = _network.DiagnosticPing.RttMs;
+                var pingMs = _network.DiagnosticPing.LastMs;
                 TargetSample? target = _rec.Config.Target is { } tg ? _processes.SampleTarget(tg) : null;
                 // The remaining time never goes below zero, and it is null for an open-ended run.
                 var elapsed = _rec.Config.DurationS is { } lim ? Math.Max(0, lim - t / 1000d) : (double?)null;

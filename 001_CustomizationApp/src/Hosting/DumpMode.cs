@@ -146,8 +146,8 @@ public static class DumpMode
         Thread.Sleep(1500);
 
         CustomizationApp.Core.Diagnostics.DiagnosisConfig config = new(
-            CustomizationApp.Core.Diagnostics.DiagnosisKind.LoadEffect, null, null,
-            CustomizationApp.Core.Diagnostics.LoadKind.Cpu, seconds,
+            CustomizationApp.Core.Diagnostics.DiagnosisKind.Compare, null, null,
+            CustomizationApp.Core.Diagnostics.LoadKind.CpuFull, seconds,
             "Rooktest", "automatisch");
 
         string id = host.Diagnosis.Start(config);

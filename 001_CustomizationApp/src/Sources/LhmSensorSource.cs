@@ -32,7 +32,7 @@ public sealed class LhmSensorSource : ISensorSource, IDisposable
 
         foreach (var hw in _computer.Hardware)
         {
-            var kind = Enum.TryParse<LhmHardware>(hw.HardwareType.ToString(), out var parsed) ? parsed : LhmHardware.Unknown;
+            var kind = Enum.TryParse<LhmHardware>(hw.HardwareType.ToString(), out var parsed) ? parsed : LhmHardware.Other;
             var category = LhmMapping.Category(kind);
             if (category is not { } cat) continue;
 

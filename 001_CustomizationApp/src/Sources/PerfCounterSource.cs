@@ -50,17 +50,17 @@ public sealed class PerfCounterSource : ISensorSource, IDisposable
         var list = new List<SensorReading>();
 
         foreach (var (counter, core) in _cores)
-            list.Add(Make(SensorCategory.Cpu, SensorKind.LoadPercent, $"Core {core} Utility",
+            list.Add(Make(SensorCategory.Cpu, SensorKind.Load, $"Core {core} Utility",
                 Next(counter) is { } v ? Math.Min(v, 100) : null, "%"));
 
         list.Add(Make(SensorCategory.System, SensorKind.Count, "Processes", Next(_processes), ""));
         list.Add(Make(SensorCategory.System, SensorKind.Count, "Threads", Next(_threads), ""));
-        // The value is reported in seconds, as the unit says, despite the DurationMs kind.
-        list.Add(Make(SensorCategory.System, SensorKind.DurationMs, "Uptime", Next(_uptime), "s"));
+        // The value is reported in seconds, as the unit says.
+        list.Add(Make(SensorCategory.System, SensorKind.Duration, "Uptime", Next(_uptime), "s"));
 
         list.Add(Make(SensorCategory.Memory, SensorKind.Data, "Cache",
             Next(_cache) is { } cb ? cb / 1024 / 1024 / 1024 : null, "GB"));
-        list.Add(Make(SensorCategory.Memory, SensorKind.LoadPercent, "Pagefile Usage",
+        list.Add(Make(SensorCategory.Memory, SensorKind.Load, "Pagefile Usage",
             Next(_pagefile), "%"));
         list.Add(Make(SensorCategory.Memory, SensorKind.Clock, "Memory Speed", _ramMhz, "MHz"));
 

@@ -183,7 +183,7 @@ public sealed class UpdateService : IDisposable
             _log.Error($"Update {manifest.Version} van {location} geweigerd: handtekening klopt niet");
             return new SourceResult(location, SourceOutcome.BadSignature);
         }
-        return new SourceResult(location, SourceOutcome.Valid, manifest);
+        return new SourceResult(location, SourceOutcome.Found, manifest);
     }
 
     /// <summary>Downloadt het pakket, controleert de hash en start de updater.</summary>

@@ -38,11 +38,11 @@ internal static class Fixture
         var (sensors, samples) = rec.Snapshot();
         var t = new RuleThresholds(90, 85);
         var (findings, conclusion) = RuleEngine.Evaluate(config, sensors, samples, rec.Markers, t, 8);
-        var stress = StressMath.Result(config.Load, 0, sensors, samples, 90, null, null);
+        var stress = config.Load == LoadKind.None ? null : StressMath.Result(config.Load, 0, sensors, samples, 90, null, null);
         var summary = SummaryCalculator.Calculate(sensors, samples, t, stress);
         var details = DetailsBuilder.Build(config, DiagnosisStatus.Completed, sensors, samples, Env, Pc, 1.5);
         return new DiagnosisRecord(1, id, config, start, start.AddMilliseconds(samples[^1].T), DiagnosisStatus.Completed,
-            sensors, samples, rec.Markers, findings, conclusion, summary, details, stress);
+            sensors, samples, rec.Markers, findings, conclusion, summary, details, stress!);
     }
 
     public static string TempDir()

@@ -21,9 +21,10 @@ public sealed partial record UpdateManifest(string Version, string Url, string S
         UpdateManifest? m;
         try { m = JsonSerializer.Deserialize<UpdateManifest>(json, JsonStore.Options); }
         catch (JsonException) { return null; }
-        return m is { Url.Length: > 0, Signature.Length: > 0 } && m.Notes is not null
+        // Notes may be left out; they are then signed as an empty line.
+        return m is { Url.Length: > 0, Signature.Length: > 0 }
                && UpdateRules.ParseVersion(m.Version) is not null && Hex64().IsMatch(m.Sha256 ?? "")
-            ? m
+            ? m with { Notes = m.Notes ?? "" }
             : null;
     }
 

@@ -223,7 +223,12 @@ public sealed class SystemSettingsHandler : IDisposable
         PostSettings();
     }
 
-    private void Fail(string message) => _bridge.Post(MessageTypes.Error, new { message });
+    /// <summary>Posts the error and the settings as they now are, so a box clicked in vain shows the real state again.</summary>
+    private void Fail(string message)
+    {
+        _bridge.Post(MessageTypes.Error, new { message });
+        PostSettings();
+    }
 
     public void Dispose()
     {

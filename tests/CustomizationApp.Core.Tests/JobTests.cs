@@ -95,6 +95,21 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void TempWarnings_ReadingsWithoutValueTakeNoPart()
+    {
+        using var _ = Texts.Use("en");
+        var log = new ActivityLog(TimeProvider.System);
+        var monitor = new TempWarningMonitor(log, () => new AppSettings());
+        monitor.Evaluate([
+            Fixture.Reading("CPU Package", SensorCategory.Cpu, SensorKind.Temperature, null),
+            Fixture.Reading("Core #1", SensorCategory.Cpu, SensorKind.Temperature, 95),
+            Fixture.Reading("GPU Core", SensorCategory.Gpu, SensorKind.Temperature, null, "/gpu/0", "GPU"),
+        ]);
+
+        Assert.Equal(["CPU temperature 95 °C"], log.Recent.Select(e => e.Message));
+    }
+
+    [Fact]
     public void Bridge_ParsesEnvelopesAndGatesSending()
     {
         var env = BridgeProtocol.TryParse("""{"type":"killProcess","payload":{"pid":12}}""")!;

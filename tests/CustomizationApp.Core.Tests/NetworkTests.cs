@@ -60,18 +60,25 @@ public sealed class NetworkTests
     }
 
     [Fact]
-    public void PerProcessRates_OverTheWindow_BusiestFirst()
+    public void PerProcessRates_OverTheTimeKept_BusiestFirst_OldBucketsDroppedOnAdd()
     {
-        var time = new FakeTimeProvider(DateTimeOffset.UnixEpoch.AddDays(1));
+        var time = new FakeTimeProvider(DateTimeOffset.UnixEpoch.AddDays(1).AddSeconds(0.5));
         var agg = new ProcessNetworkAggregator(time);
-        agg.Add(1, 1000, 0);
+        agg.Add(1, 1100, 0);
         time.Advance(TimeSpan.FromSeconds(3));
-        agg.Add(2, 0, 4000);
-        agg.Add(1, 1000, 500);
+        agg.Add(2, 0, 4400);
+        agg.Add(1, 1100, 550);
 
+        // The kept buckets run from 2.5 s before the window's start: 5.5 s in all.
         Assert.Equal([(2, 0d, 800d), (1, 400d, 100d)], agg.Rates(TimeSpan.FromSeconds(5)));
         time.Advance(TimeSpan.FromSeconds(6));
         Assert.Empty(agg.Rates(TimeSpan.FromSeconds(5)));
+
+        // Without Rates, Add itself forgets what is older than a minute.
+        agg.Add(3, 600, 0);
+        time.Advance(TimeSpan.FromSeconds(61));
+        agg.Add(3, 0, 0);
+        Assert.Equal([(3, 0d, 0d)], agg.Rates(TimeSpan.FromMinutes(2)));
     }
 
     [Fact]
@@ -107,6 +114,29 @@ public sealed class NetworkTests
             """;
         Assert.Equal(new WifiInfo("Home : 5G", 92, 1201, 864.5, "802.11ax", 36), WifiInfoParser.Parse(connected));
         Assert.Equal(WifiState.Connected, WifiInfoParser.State(connected));
+
+        const string german = """
+                Name                   : WLAN
+                Status                 : Verbunden
+                SSID                   : Zuhause
+                Funktyp                : 802.11ac
+                Kanal                  : 44
+                Empfangsrate (MBit/s)  : 866,7
+                Übertragungsrate (MBit/s) : 650
+                Signal                 : 88%
+            """;
+        Assert.Equal(new WifiInfo("Zuhause", 88, 866.7, 650, "802.11ac", 44), WifiInfoParser.Parse(german));
+        const string french = """
+                Nom                    : Wi-Fi
+                État                   : connecté
+                SSID                   : Maison
+                Type de radio          : 802.11n
+                Canal                  : 6
+                Réception (Mbits/s)    : 144.4
+                Transmission (Mbits/s) : 130
+                Signal                 : 75 %
+            """;
+        Assert.Equal(new WifiInfo("Maison", 75, 144.4, 130, "802.11n", 6), WifiInfoParser.Parse(french));
 
         const string disconnected = """
                 Name                   : Wi-Fi

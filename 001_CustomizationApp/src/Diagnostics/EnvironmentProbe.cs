@@ -26,9 +26,9 @@ public static class EnvironmentProbe
 
     public static MeasureEnvironment Read(bool etwRunning)
     {
-        string plan;
-        try { plan = PowerPlanService.List().FirstOrDefault(p => p.Active)?.Name ?? ""; }
-        catch (Exception) { plan = ""; } // powercfg unavailable: the plan stays unknown
+        string? plan;
+        try { plan = PowerPlanService.List().FirstOrDefault(p => p.Active)?.Name; }
+        catch (Exception) { plan = null; } // powercfg unavailable: the plan stays unknown
         return new MeasureEnvironment(Environment.IsPrivilegedProcess, PawnIoInstalled(), etwRunning, plan,
             OnBattery(), UpdateService.CurrentVersion);
     }

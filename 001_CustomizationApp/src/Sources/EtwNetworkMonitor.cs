@@ -7,6 +7,9 @@ namespace CustomizationApp.Sources;
 /// <summary>
 /// Bytes per process from the kernel's TCP/IP events. A kernel session needs administrator
 /// rights; without them it does not start and the per-process network figures stay empty.
+/// The session has a name of this run's own: TraceEventSession stops a session of the same name,
+/// so the shared "NT Kernel Logger" would let another run or tool end this one's figures. Windows 8
+/// and later allow the kernel provider in a session of any name.
 /// </summary>
 public sealed class EtwNetworkMonitor : IDisposable
 {
@@ -18,7 +21,7 @@ public sealed class EtwNetworkMonitor : IDisposable
         if (!Environment.IsPrivilegedProcess) return;
         try
         {
-            _session = new TraceEventSession(KernelTraceEventParser.KernelSessionName) { StopOnDispose = true };
+            _session = new TraceEventSession("PCHub-Network-" + Environment.ProcessId) { StopOnDispose = true };
             _session.EnableKernelProvider(KernelTraceEventParser.Keywords.NetworkTCPIP);
             var kernel = _session.Source.Kernel;
             kernel.TcpIpSend += e => aggregator.Add(e.ProcessID, e.size, 0);

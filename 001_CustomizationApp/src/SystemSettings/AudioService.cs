@@ -13,12 +13,21 @@ public static class AudioService
     private static IReadOnlyList<AudioDevice> Devices(DataFlow flow)
     {
         using var enumerator = new MMDeviceEnumerator();
-        var defaultId = enumerator.HasDefaultAudioEndpoint(flow, Role.Multimedia)
-            ? enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia).ID
-            : null;
+        string? defaultId = null;
+        if (enumerator.HasDefaultAudioEndpoint(flow, Role.Multimedia))
+        {
+            using var endpoint = enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
+            defaultId = endpoint.ID;
+        }
+        // Each device is disposed after reading: its AudioEndpointVolume (which the device keeps
+        // and disposes with itself) registers a change callback that only Dispose removes.
         return enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active)
-            .Select(d => new AudioDevice(d.ID, d.FriendlyName, d.ID == defaultId,
-                (int)Math.Round(d.AudioEndpointVolume.MasterVolumeLevelScalar * 100), d.AudioEndpointVolume.Mute))
+            .Select(d =>
+            {
+                using (d)
+                    return new AudioDevice(d.ID, d.FriendlyName, d.ID == defaultId,
+                        (int)Math.Round(d.AudioEndpointVolume.MasterVolumeLevelScalar * 100), d.AudioEndpointVolume.Mute);
+            })
             .ToList();
     }
 
@@ -44,6 +53,7 @@ public static class AudioService
         MMDevice device;
         try { device = enumerator.GetDevice(id); }
         catch (COMException) { return false; }
+        using var _ = device;
         if (device.State != DeviceState.Active) return false;
         device.AudioEndpointVolume.Mute = muted;
         return true;

@@ -36,12 +36,12 @@ public sealed class TempWarningMonitor
         var temps = readings.Where(r => r.Kind == SensorKind.Temperature).ToList();
 
         // Prefers names containing package or tctl; otherwise the hottest CPU temperature wins.
+        // Readings without a value take no part (the sensor library reports such sensors, for
+        // example without administrator rights).
         var cpu = Pick(temps.Where(r => r.Category == SensorCategory.Cpu).ToList(),
                        "package", "tctl");   // Package/Tctl = die eine Zahl, die zaehlt
         if (cpu is not null)
         {
-            // Pick only returns an element of the list, so Value is assumed present; a reading
-            // with null Value would throw here.
             Check("cpu", cpu.Value!.Value, s.CpuTempWarnC, "CPU");
         }
 
@@ -60,13 +60,14 @@ public sealed class TempWarningMonitor
 
     private static SensorReading? Pick(List<SensorReading> candidates, params string[] preferred)
     {
+        candidates = candidates.Where(r => r.Value is not null).ToList();
         if (candidates.Count == 0)
         {
             return null;
         }
         var pref = candidates.Where(r => preferred.Any(p =>
             r.Name.Contains(p, StringComparison.OrdinalIgnoreCase))).ToList();
-        // MaxBy compares nullable values; with several matches the hottest one is taken.
+        // With several matches the hottest one is taken; every candidate has a value here.
         return (pref.Count > 0 ? pref : candidates).MaxBy(r => r.Value);
     }
 

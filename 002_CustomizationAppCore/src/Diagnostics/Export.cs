@@ -5,7 +5,7 @@ public sealed record MeasureEnvironment(
     bool Admin,
     bool PawnIo,
     bool Etw,
-    string PowerPlan,
+    string? PowerPlan,
     bool? OnBattery,
     string AppVersion);
 

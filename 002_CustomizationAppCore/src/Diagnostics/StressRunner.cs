@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace CustomizationApp.Core.Diagnostics;
 
@@ -15,7 +16,10 @@ public sealed class StressRunner
 
     public int ThreadCount => _threads.Count;
 
-    /// <summary>Time the workers spent working, taken off the app's own CPU time in the overhead figure.</summary>
+    /// <summary>
+    /// The workers' own CPU time, taken off the app's own CPU time in the overhead figure. On Windows
+    /// each worker reads its thread's CPU time when it stops; elsewhere its wall time stands in.
+    /// </summary>
     public TimeSpan CpuTime => TimeSpan.FromTicks(Interlocked.Read(ref _workTicks));
 
     public void Start(int threads)
@@ -47,6 +51,16 @@ public sealed class StressRunner
             x = StressMath.WorkUnit(x);
             Interlocked.Increment(ref _units);
         }
-        Interlocked.Add(ref _workTicks, sw.Elapsed.Ticks);
+        var ticks = sw.Elapsed.Ticks;
+        // Kernel and user time are FILETIME counts of 100 ns, the unit of TimeSpan ticks.
+        if (OperatingSystem.IsWindows() && GetThreadTimes(GetCurrentThread(), out _, out _, out var kernel, out var user))
+            ticks = kernel + user;
+        Interlocked.Add(ref _workTicks, ticks);
     }
+
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr GetCurrentThread();
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetThreadTimes(IntPtr thread, out long creation, out long exit, out long kernel, out long user);
 }

@@ -9,7 +9,8 @@ public sealed record WifiInfo(
 /// <summary>
 /// Reads the text of <c>netsh wlan show interfaces</c>. The labels are translated by Windows, so
 /// fields are found by what stays the same in every language: the SSID label, a "%" value for the
-/// signal, "(Mbps)" on the rate labels, an "802.11" value for the radio type.
+/// signal, "(Mb" on the rate labels ("(Mbps)", German "(MBit/s)", French "(Mbits/s)"), an "802.11"
+/// value for the radio type.
 /// </summary>
 public static class WifiInfoParser
 {
@@ -19,7 +20,7 @@ public static class WifiInfoParser
         var ssid = fields.FirstOrDefault(f => f.Key == "SSID").Value;
         if (string.IsNullOrEmpty(ssid)) return null;
 
-        var rates = fields.Where(f => f.Key.Contains("(Mbps)", StringComparison.OrdinalIgnoreCase))
+        var rates = fields.Where(f => f.Key.Contains("(Mb", StringComparison.OrdinalIgnoreCase))
             .Select(f => Number(f.Value)).ToList();
         var signal = fields.FirstOrDefault(f => f.Value.EndsWith('%')).Value;
         var channel = fields.FirstOrDefault(f => IsChannel(f.Key)).Value;

@@ -1,8 +1,9 @@
 // Stand-in for LibreHardwareMonitorLib (not served by the package registry). The real library
-// reads sensor chips through a kernel driver; this one is a plain replacement for that device
-// access: it holds only what LhmSensorSource calls and finds no hardware, so the program runs on
-// its performance-counter sensors alone. Replace this project with the real package to get
-// temperatures, clocks and fan speeds.
+// reads sensor chips through a kernel driver; this one holds only what LhmSensorSource calls and
+// has no driver. On Windows it reads what Windows itself keeps (WindowsLoad.cs): CPU load ("CPU
+// Total", "CPU Core Max") and memory ("Memory", "Memory Used", "Memory Available"). Temperatures,
+// clocks, fans, power, GPU and disk sensors stay absent; off Windows nothing is found. Replace this
+// project with the real package to read the sensor chips.
 namespace LibreHardwareMonitor.Hardware;
 
 /// <summary>Hardware families; the names match Core's LhmHardware so the mapping parses them.</summary>
@@ -43,7 +44,7 @@ public interface IHardware
     void Update();
 }
 
-/// <summary>The machine: the enabled families are searched on Open; this stand-in finds none.</summary>
+/// <summary>The machine: the enabled families are searched on Open; this stand-in finds Windows' own CPU and memory figures.</summary>
 public sealed class Computer
 {
     private readonly List<IHardware> _hardware = [];
@@ -58,8 +59,14 @@ public sealed class Computer
 
     public IList<IHardware> Hardware => _hardware;
 
-    /// <summary>No driver is loaded here, so no hardware is found.</summary>
-    public void Open() => _hardware.Clear();
+    /// <summary>No driver is loaded here, so only the CPU load and memory that Windows keeps are found, and nothing off Windows.</summary>
+    public void Open()
+    {
+        _hardware.Clear();
+        if (!OperatingSystem.IsWindows()) return;
+        if (IsCpuEnabled) _hardware.Add(new CpuLoad());
+        if (IsMemoryEnabled) _hardware.Add(new MemoryLoad());
+    }
 
     public void Close() => _hardware.Clear();
 }

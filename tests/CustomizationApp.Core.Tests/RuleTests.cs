@@ -31,7 +31,7 @@ public sealed class RuleTests
     [Fact]
     public void SensorRoles_PickByMeaning()
     {
-        SensorMeta M(string name, SensorCategory c, SensorKind k, string hw = "/cpu", string hwName = "CPU") =>
+        SensorMeta M(string name, SensorCategory c, SensorKind k, string hw = "/cpu", string? hwName = "CPU") =>
             new(name, name, "", c, k, hw, hwName);
         var roles = SensorRoles.Resolve(
         [
@@ -56,6 +56,10 @@ public sealed class RuleTests
         Assert.Equal((8, (int?)null, 9), (gpu.Load, gpu.Temp, gpu.Hotspot));
         Assert.Equal(10, Assert.Single(roles.Disks).Activity);
         Assert.Null(SensorRoles.Resolve([M("Core Distance to TjMax", SensorCategory.Cpu, SensorKind.Temperature)]).CpuTemp);
+
+        // Sensors read back from a file may lack a hardware name.
+        var unnamed = SensorRoles.Resolve([M("Memory", SensorCategory.Memory, SensorKind.Load, "/ram", null), M("GPU Core", SensorCategory.Gpu, SensorKind.Load, "/gpu", null)]);
+        Assert.Equal((0, "/gpu"), (unnamed.RamLoad, unnamed.PrimaryGpuId));
     }
 
     [Fact]

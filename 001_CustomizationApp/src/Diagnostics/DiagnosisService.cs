@@ -141,7 +141,7 @@ public sealed partial class DiagnosisService
             _cpuAtStart = Process.GetCurrentProcess().TotalProcessorTime;
             // Per-session state is reset here because the service is reused for every run. The
             // cached CPU temperature sensor is looked up again.
-            _stressAbortIndex = null; _stressAbortReason = null; _targetGone = false; _lastScore = null; _cpuTempId = null; _prevT = 0;
+            _stressAbortIndex = null; _stressAbortReason = null; _targetGone = false; _lastScore = null; _lastDown = null; _cpuTempId = null; _prevT = 0;
 
             var threads = StressMath.Threads(config.Load, Environment.ProcessorCount);
             if (threads > 0)

@@ -231,8 +231,8 @@ public sealed class AppHost : IDisposable
             t4 = sw.ElapsedMilliseconds;
 
             // Sampling and the diagnosis run even when the window is hidden; only posting to the
-            // UI is skipped.
-            if (!Bridge.CanSend)
+            // UI is skipped, also for a window shown after the processes were left unsampled.
+            if (!Bridge.CanSend || procs is null)
             {
                 return;
             }

@@ -195,9 +195,11 @@ public sealed class UpdateService : IDisposable
         var location = _availableManifestLocation;
         if (m == null || location == null) return;
         if (!await _busy.WaitAsync(0)) return;
+        string? work = null;
+        var started = false;
         try
         {
-            var work = ProtectedWorkDir();
+            work = ProtectedWorkDir();
             var zip = Path.Combine(work, "update.zip");
             Set("downloading", m.Version, m.Notes, progress: 0);
             // The package address is resolved against the manifest location, so a relative package
@@ -245,6 +247,7 @@ public sealed class UpdateService : IDisposable
                 CreateNoWindow = true
             };
             Process.Start(psi);
+            started = true;
             // The program must exit here; the script waits up to 60 s for this process id and
             // aborts without changes if it is still running.
             ExitForUpdate?.Invoke();
@@ -258,6 +261,10 @@ public sealed class UpdateService : IDisposable
         }
         finally
         {
+            // Once started, the script removes the work folder; a failure before that removes it
+            // here.
+            if (!started && work != null)
+                try { Directory.Delete(work, recursive: true); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             _busy.Release();
         }
     }
@@ -373,7 +380,7 @@ Remove-Item -LiteralPath {Q(work)} -Recurse -Force -ErrorAction SilentlyContinue
         }
 
         // A random name per install keeps concurrent or leftover work folders apart; the script
-        // deletes this folder when it finishes.
+        // deletes this folder when it finishes, InstallAsync when the install fails before it.
         var work = Path.Combine(updates, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(work);
         if ((File.GetAttributes(work) & FileAttributes.ReparsePoint) != 0)

@@ -172,6 +172,7 @@ public sealed class DiagnosisStore
             // A line that does not parse, typically a last line cut off by a crash, is skipped
             // instead of failing the whole file.
             try { doc = JsonDocument.Parse(line); } catch (JsonException) { continue; }
+            using var _ = doc;   // returns the document's pooled buffers after this line
             var tEl = doc.RootElement.TryGetProperty("type", out var te) ? te.GetString() : null;
             switch (tEl)
             {

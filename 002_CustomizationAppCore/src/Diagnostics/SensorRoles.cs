@@ -59,8 +59,8 @@ public sealed partial record SensorRoles(
             .Select(g =>
             {
                 // All sensors in a group share the hardware, so the first one's name stands for
-                // the card.
-                string name = g.First().m.HardwareName;
+                // the card; a sensor read back without a name gives an empty one.
+                string name = g.First().m.HardwareName ?? "";
                 // Each role takes the first matching sensor of this card only; the ?? chains below
                 // fall back to looser matches.
                 int? Pick(Func<SensorMeta, bool> p) => g.Where(x => p(x.m)).Select(x => (int?)x.i).FirstOrDefault();
@@ -87,7 +87,7 @@ public sealed partial record SensorRoles(
             {
                 int? Pick(Func<SensorMeta, bool> p) => g.Where(x => p(x.m)).Select(x => (int?)x.i).FirstOrDefault();
                 return new DiskRoles(
-                    g.Key, g.First().m.HardwareName,
+                    g.Key, g.First().m.HardwareName ?? "",
                     Pick(m => m.Kind == SensorKind.Load && m.Name == "Total Activity"),
                     Pick(m => m.Kind == SensorKind.Temperature),
                     Pick(m => m.Kind == SensorKind.Throughput && Has(m, "read")),
@@ -120,8 +120,8 @@ public sealed partial record SensorRoles(
     private static bool IsCpu(SensorMeta m) => m.Category == SensorCategory.Cpu;
     /// <summary>
     /// Leaves out any memory hardware with "Virtual" in its name, so a virtual memory load is never
-    /// taken as RAM use.
+    /// taken as RAM use; memory without a hardware name counts as system memory.
     /// </summary>
     private static bool IsSystemMemory(SensorMeta m) =>
-        m.Category == SensorCategory.Memory && !m.HardwareName.Contains("Virtual", StringComparison.OrdinalIgnoreCase);
+        m.Category == SensorCategory.Memory && m.HardwareName?.Contains("Virtual", StringComparison.OrdinalIgnoreCase) != true;
 }

@@ -13,7 +13,7 @@ public static class ReportExporter
     /// <summary>
     /// This is read on every access, so a language switch applies to the next export.
     /// </summary>
-    private static CultureInfo Nl => Localization.Texts.Culture;
+    private static CultureInfo Culture => Localization.Texts.Culture;
 
     public static (string Html, string Csv) Write(DiagnosisRecord r, string exportsDir)
     {
@@ -39,7 +39,7 @@ public static class ReportExporter
     /// with "°C" gives "72,5 °C" in Dutch, and an empty unit adds no trailing space.
     /// </summary>
     private static string N(double? v, string unit) =>
-        v is double d ? d.ToString("0.#", Nl) + (unit.Length > 0 ? " " + unit : "") : "—";
+        v is double d ? d.ToString("0.#", Culture) + (unit.Length > 0 ? " " + unit : "") : "—";
 
     private static string Html(DiagnosisRecord r)
     {
@@ -57,7 +57,7 @@ td:first-child,th:first-child{text-align:left}.ind{border-color:rgba(245,158,11,
 
         // header
         b.Append($"<h1>{E(r.Config.Name)}</h1><div class=muted>" +
-                 $"{E(r.StartedAt.ToLocalTime().ToString("dd-MM-yyyy HH:mm", Nl))} · " +
+                 $"{E(r.StartedAt.ToLocalTime().ToString("dd-MM-yyyy HH:mm", Culture))} · " +
                  E(Localization.Texts.T("report.duration", N(r.Details.ActualS, "s"),
                      r.Config.DurationS is int p ? Localization.Texts.T("report.planned", p) : Localization.Texts.T("report.manual"),
                      r.Markers.Count)) +

@@ -38,23 +38,23 @@ public static class RuleEngine
 
         double? CpuClockMean(Sample s)
         {
-            var clocks = roles.CpuClocks.Select(i => pg(s, i)).Where(v => v.HasValue).Select(v => v!.Value).ToList();
+            var clocks = roles.CpuClocks.Select(i => ValueAt(s, i)).Where(v => v.HasValue).Select(v => v!.Value).ToList();
             return clocks.Count != 0 ? clocks.Average() : null;
         }
 
         // --- CPU (Indiz, nicht Last-Beweis; bei niedriger Last = Hintergrund-Verdacht) ---
         Report("cpuHigh", Severity.Indication, Texts.T("rule.cpuHigh.title"),
             Texts.T("rule.cpuHigh.text") + Caveat,
-            S(s => pg(s, roles.CpuTotal)).Spans(v => v >= 85, 15), load);
+            S(s => ValueAt(s, roles.CpuTotal)).Spans(v => v >= 85, 15), load);
         Report("cpuSingleCore", Severity.Indication, Texts.T("rule.cpuSingleCore.title"),
             Texts.T("rule.cpuSingleCore.text") + Caveat,
-            S(s => { var a = pg(s, roles.CpuCoreMax); var b = pg(s, roles.CpuTotal); return a is null || b is null ? null : b < 60 ? a : 0; })
+            S(s => { var a = ValueAt(s, roles.CpuCoreMax); var b = ValueAt(s, roles.CpuTotal); return a is null || b is null ? null : b < 60 ? a : 0; })
                 .Spans(v => v >= 95, 15), load);
 
         // --- Thermal/Power: die Verknuepfung Temp in Warn-Band bei Takt-Einbruch ist der Befund ---
         Report("cpuHot", Severity.Indication, Texts.T("rule.cpuHot.title"),
             Texts.T("rule.cpuHot.text", t.CpuTempWarnC) + Caveat,
-            S(s => pg(s, roles.CpuTemp)).Spans(v => v >= t.CpuTempWarnC, 15), false);
+            S(s => ValueAt(s, roles.CpuTemp)).Spans(v => v >= t.CpuTempWarnC, 15), false);
         // The throttle rule runs only when some sample has a CPU clock reading, because it
         // compares against this session maximum.
         if (S(CpuClockMean).Max() is double maxClockV)
@@ -62,7 +62,7 @@ public static class RuleEngine
             maxClock = maxClockV;
             Report("cpuThrottle", Severity.Indication, Texts.T("rule.cpuThrottle.title"),
                 Texts.T("rule.cpuThrottle.text", t.CpuTempWarnC) + Caveat,
-                S(s => { var tp = pg(s, roles.CpuTemp); var clk = CpuClockMean(s);
+                S(s => { var tp = ValueAt(s, roles.CpuTemp); var clk = CpuClockMean(s);
                         // A sample counts only when the temperature is at or above the warning
                         // level and the mean clock is below 85% of the session peak, e.g. peak 4.0
                         // GHz gives a 3.4 GHz limit. A sample with no reading yields null, and a
@@ -76,12 +76,12 @@ public static class RuleEngine
         {
             Report("gpuBound", Severity.Info, Texts.T("rule.gpuBound.title", gpu.HardwareName),
                 Texts.T("rule.gpuBound.text"),
-                S(s => pg(s, gpu.Load)).Spans(v => v >= 95, 15), false);
+                S(s => ValueAt(s, gpu.Load)).Spans(v => v >= 95, 15), false);
             Report("gpuHot", Severity.Indication, Texts.T("rule.gpuHot.title", gpu.HardwareName),
                 Texts.T("rule.gpuHot.text", t.GpuTempWarnC) + Caveat,
                 S(s =>
                 {
-                    var a = pg(s, gpu.Temp); var b = pg(s, gpu.Hotspot);
+                    var a = ValueAt(s, gpu.Temp); var b = ValueAt(s, gpu.Hotspot);
                     if (a is null && b is null) return null;
                     // Hotspot uses a fixed 100 °C limit, core temperature the configured one. The
                     // value reported is the higher of the two, with a missing value read as 0.
@@ -91,20 +91,20 @@ public static class RuleEngine
             if (gpu.VramTotal is not null)
                 Report("vramFull", Severity.Indication, Texts.T("rule.vramFull.title", gpu.HardwareName),
                     Texts.T("rule.vramFull.text") + Caveat,
-                    S(s => pg(s, gpu.VramUsed) is double u && pg(s, gpu.VramTotal) is double vmax && vmax > 0 ? u / vmax * 100 : null)
+                    S(s => ValueAt(s, gpu.VramUsed) is double u && ValueAt(s, gpu.VramTotal) is double vmax && vmax > 0 ? u / vmax * 100 : null)
                         .Spans(v => v >= 95, 10), false);
         }
 
         // --- RAM & Pagefile ---
         Report("ramHigh", Severity.Indication, Texts.T("rule.ramHigh.title"),
             Texts.T("rule.ramHigh.text") + Caveat,
-            S(s => pg(s, roles.RamLoad)).Spans(v => v >= 90, 15), false);
+            S(s => ValueAt(s, roles.RamLoad)).Spans(v => v >= 90, 15), false);
         Report("pagefile", Severity.Indication, Texts.T("rule.pagefile.title"),
             Texts.T("rule.pagefile.text") + Caveat,
-            S(s => { var cache = pg(s, roles.Pagefile); var ram = pg(s, roles.RamLoad);
+            S(s => { var pagefile = ValueAt(s, roles.Pagefile); var ram = ValueAt(s, roles.RamLoad);
                     // Pagefile use counts only while RAM load is at least 85%, so high pagefile
                     // use with free RAM is not reported.
-                    return cache is null || ram is null ? null : ram >= 85 ? cache : 0; })
+                    return pagefile is null || ram is null ? null : ram >= 85 ? pagefile : 0; })
                 .Spans(v => v >= 50, 15), false);
 
         // --- Disks ---
@@ -112,10 +112,10 @@ public static class RuleEngine
         {
             Report("diskBusy", Severity.Indication, Texts.T("rule.diskBusy.title", dk.HardwareName),
                 Texts.T("rule.diskBusy.text") + Caveat,
-                S(s => pg(s, dk.Activity)).Spans(v => v >= 90, 15), false);
+                S(s => ValueAt(s, dk.Activity)).Spans(v => v >= 90, 15), false);
             Report("diskHot", Severity.Indication, Texts.T("rule.diskHot.title", dk.HardwareName),
                 Texts.T("rule.diskHot.text") + Caveat,
-                S(s => pg(s, dk.Temp)).Spans(v => v >= 70, 15), false);
+                S(s => ValueAt(s, dk.Temp)).Spans(v => v >= 70, 15), false);
         }
 
         // --- Netz: Baseline = Median des Ping-Kanals im ganzen Projekt ---
@@ -188,12 +188,12 @@ public static class RuleEngine
 
         // --- lokale Mechanik ---
         void Report(string id, Severity sev, string title, string text,
-            IReadOnlyList<(long S, long E, double P, double E2)> spans, bool expected = false)
+            IReadOnlyList<(long Start, long End, double Peak, double Avg)> spans, bool expected = false)
         {
             // A rule with no matching span adds no finding at all.
             if (spans.Count == 0) return;
             var fs = spans.Select(s => new FindingSpan(
-                s.S, s.E, s.P, s.E2, NearMarker(s.S, s.E, markers))).ToList();
+                s.Start, s.End, s.Peak, s.Avg, NearMarker(s.Start, s.End, markers))).ToList();
             // Expected findings are lowered to Info and keep ExpectedByLoad set, which leaves them
             // out of the conclusion.
             if (expected) { sev = Severity.Info; text = Texts.T("rule.expected", text); }
@@ -227,5 +227,5 @@ public static class RuleEngine
     }
 
     // Wert am Kanal-Index (REQ diag-monitoring 4.1/4.4)
-    internal static double? pg(Sample s, int? i) => i is { } k && k < s.V.Length ? s.V[k] : null;
+    internal static double? ValueAt(Sample s, int? i) => i is { } k && k < s.V.Length ? s.V[k] : null;
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using CustomizationApp.Core.Localization; // Texts
 
 namespace CustomizationApp.Core.Diagnostics;
 

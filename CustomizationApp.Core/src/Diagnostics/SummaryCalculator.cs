@@ -28,17 +28,17 @@ public static class SummaryCalculator
         }
 
         // Out-of-range or unassigned sensor indices give null instead of throwing.
-        static double? Q(Sample s, int? i) => i is { } x && x < s.V.Length ? s.V[x] : null;
+        static double? ValueAt(Sample s, int? i) => i is { } x && x < s.V.Length ? s.V[x] : null;
 
         // CPU
-        Add("cpu.load", "%", s => Q(s, roles.CpuTotal), Better.Neutral, v => v >= 85);
-        Add("cpu.temp", "°C", s => Q(s, roles.CpuTemp), Better.Lower, v => v >= t.CpuTempWarnC);
+        Add("cpu.load", "%", s => ValueAt(s, roles.CpuTotal), Better.Neutral, v => v >= 85);
+        Add("cpu.temp", "°C", s => ValueAt(s, roles.CpuTemp), Better.Lower, v => v >= t.CpuTempWarnC);
         Add("cpu.clock", "MHz", s =>
         {
-            var vals = roles.CpuClocks.Select(i => Q(s, i)).Where(v => v is not null).Select(v => v!.Value).ToList();
+            var vals = roles.CpuClocks.Select(i => ValueAt(s, i)).Where(v => v is not null).Select(v => v!.Value).ToList();
             return vals.Count == 0 ? null : vals.Average();
         }, Better.Higher);
-        Add("cpu.power", "W", s => Q(s, roles.CpuPower), Better.Lower);
+        Add("cpu.power", "W", s => ValueAt(s, roles.CpuPower), Better.Lower);
 
         // GPU
         var gpuKeys = HardwareNames.Unique(roles.Gpus.Select(g => (g.HardwareId, g.HardwareName)).ToList());
@@ -47,27 +47,27 @@ public static class SummaryCalculator
         foreach (var (g, key) in roles.Gpus.Zip(gpuKeys))
         {
             var pre = $"gpu.{g.HardwareId}";
-            Add($"{pre}.load", "%", s => Q(s, g.Load), Better.Neutral, v => v >= 95, key);
-            Add($"{pre}.temp", "°C", s => Q(s, g.Temp), Better.Lower, v => v >= t.GpuTempWarnC, key);
-            Add($"{pre}.hotspot", "°C", s => Q(s, g.Hotspot), Better.Lower, null, key);
-            Add($"{pre}.vram", "MB", s => Q(s, g.VramUsed), Better.Lower, null, key);
-            Add($"{pre}.power", "W", s => Q(s, g.Power), Better.Lower, null, key);
+            Add($"{pre}.load", "%", s => ValueAt(s, g.Load), Better.Neutral, v => v >= 95, key);
+            Add($"{pre}.temp", "°C", s => ValueAt(s, g.Temp), Better.Lower, v => v >= t.GpuTempWarnC, key);
+            Add($"{pre}.hotspot", "°C", s => ValueAt(s, g.Hotspot), Better.Lower, null, key);
+            Add($"{pre}.vram", "MB", s => ValueAt(s, g.VramUsed), Better.Lower, null, key);
+            Add($"{pre}.power", "W", s => ValueAt(s, g.Power), Better.Lower, null, key);
         }
 
         // Speicher
-        Add("ram.load", "%", s => Q(s, roles.RamLoad), Better.Lower, v => v >= 90);
-        Add("ram.used", "GB", s => Q(s, roles.RamUsed), Better.Lower);
-        Add("ram.pagefile", "%", s => Q(s, roles.Pagefile), Better.Lower);
+        Add("ram.load", "%", s => ValueAt(s, roles.RamLoad), Better.Lower, v => v >= 90);
+        Add("ram.used", "GB", s => ValueAt(s, roles.RamUsed), Better.Lower);
+        Add("ram.pagefile", "%", s => ValueAt(s, roles.Pagefile), Better.Lower);
 
         // Datentraeger
         var diskKeys = HardwareNames.Unique(roles.Disks.Select(d => (d.HardwareId, d.HardwareName)).ToList());
         foreach (var (d, key) in roles.Disks.Zip(diskKeys))
         {
             var pre = $"disk.{d.HardwareId}";
-            Add($"{pre}.activity", "%", s => Q(s, d.Activity), Better.Lower, v => v >= 90, key);
-            Add($"{pre}.read", "B/s", s => Q(s, d.Read), Better.Neutral, null, key);
-            Add($"{pre}.write", "B/s", s => Q(s, d.Write), Better.Neutral, null, key);
-            Add($"{pre}.temp", "°C", s => Q(s, d.Temp), Better.Lower, null, key);
+            Add($"{pre}.activity", "%", s => ValueAt(s, d.Activity), Better.Lower, v => v >= 90, key);
+            Add($"{pre}.read", "B/s", s => ValueAt(s, d.Read), Better.Neutral, null, key);
+            Add($"{pre}.write", "B/s", s => ValueAt(s, d.Write), Better.Neutral, null, key);
+            Add($"{pre}.temp", "°C", s => ValueAt(s, d.Temp), Better.Lower, null, key);
         }
 
         // Latenz und Netz

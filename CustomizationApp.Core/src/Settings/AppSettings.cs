@@ -1,11 +1,11 @@
 namespace CustomizationApp.Core.Settings;
 
 /// <summary>
-/// Persisted application settings (stored as schema-versioned JSON via
-/// <see cref="SettingsStore"/>). Immutable record; <see cref="Normalize"/> clamps values so a
+/// Persisted application settings (stored as JSON via
+/// <see cref="Storage.JsonStore"/>). Immutable record; <see cref="Normalize"/> clamps values so a
 /// hand-edited settings file can never produce nonsense (e.g. a 1 ms refresh).
 /// </summary>
-/// <param name="Language">UI language code (neutral .resx fallback is English).</param>
+/// <param name="Language">UI language code (empty or unsupported: the installer's or Windows' language, else English).</param>
 public sealed record AppSettings(
     int RefreshIntervalMs = 1000,
     string PingTarget = "1.1.1.1",

@@ -20,7 +20,7 @@ public static class SnapshotExporter
         DateTimeOffset now)
     {
         Directory.CreateDirectory(dir);
-        var Invariant = CultureInfo.InvariantCulture;
+        var invariant = CultureInfo.InvariantCulture;
         var stamp = $"snapshot-{now:yyyyMMdd-HHmmss}";
         var jsonPath = Path.Combine(dir, stamp + ".json");
         var csvPath = Path.Combine(dir, stamp + ".csv");
@@ -54,8 +54,8 @@ public static class SnapshotExporter
                 csv.Append(Field(r.Id)).Append(',')
                     .Append(Field(r.Name)).Append(',')
                     .Append(Field(r.Unit)).Append(',')
-                    .Append(p.UnixMs.ToString(Invariant)).Append(',')
-                    .Append(p.Value?.ToString(Invariant) ?? "").Append('\n');
+                    .Append(p.UnixMs.ToString(invariant)).Append(',')
+                    .Append(p.Value?.ToString(invariant) ?? "").Append('\n');
             }
         }
         File.WriteAllText(csvPath, csv.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));

@@ -425,8 +425,8 @@ public sealed partial class DiagnosisService
                 var r = _store.Get(msg.Payload.GetProperty("id").GetString()!);
                 // An unknown id is ignored without a reply.
                 if (r == null) return true;
-                var (text, path) = ReportExporter.Write(r, _store.ExportsDir);
-                _bridge.Post("diagnosisExported", new { Text = text, Path = path });
+                var (html, csv) = ReportExporter.Write(r, _store.ExportsDir);
+                _bridge.Post("diagnosisExported", new { Text = html, Path = csv });
                 OpenFolder(_store.ExportsDir);
                 return true;
             }
@@ -484,10 +484,10 @@ public sealed partial class DiagnosisService
                 var pingMs = _network.DiagnosticPing.LastMs;
                 TargetSample? target = _rec.Config.Target is { } tg ? _processes.SampleTarget(tg) : null;
                 // The remaining time never goes below zero, and it is null for an open-ended run.
-                var elapsed = _rec.Config.DurationS is { } lim ? Math.Max(0, lim - t / 1000d) : (double?)null;
+                var remaining = _rec.Config.DurationS is { } lim ? Math.Max(0, lim - t / 1000d) : (double?)null;
                 msg = new
                 {
-                    Running = true, Id = _id, _rec.Config, ElapsedS = t / 1000d, RemainingS = elapsed, _rec.Markers,
+                    Running = true, Id = _id, _rec.Config, ElapsedS = t / 1000d, RemainingS = remaining, _rec.Markers,
                     Score = _lastScore, StressAbortReason = _stressAbortReason,
                     TargetGone = _targetGone, HotkeyOk = _hotkeyOk,
                     Live = new

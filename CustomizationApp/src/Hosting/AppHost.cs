@@ -309,9 +309,9 @@ public sealed class AppHost : IDisposable
             }
             case "saveSnapshot":
             {
-                var (path, summary) = Core.Snapshots.SnapshotExporter.Write(
+                var (json, csv) = Core.Snapshots.SnapshotExporter.Write(
                     _paths.SnapshotsDir, _hub.Latest, _hub.History, _time.GetLocalNow());
-                Bridge.Post("snapshotSaved", new { path, summary });
+                Bridge.Post("snapshotSaved", new { path = json, summary = csv });
                 Activity.Add(Core.Activity.ActivityKind.Info,
                     Core.Localization.Texts.T("snapshot.saved"));
                 break;

@@ -16,9 +16,9 @@ public sealed class ProcessSampler
     private const int Top = 10;
     private readonly int _ownPid;
 
-    private GpuEngineSampler gpu;
-    private ProcessNetworkAggregator net;
-    private TimeProvider time;
+    private readonly GpuEngineSampler _gpu;
+    private readonly ProcessNetworkAggregator _net;
+    private readonly TimeProvider _time;
 
     private Dictionary<int, TimeSpan> _previousCpu;
     private DateTimeOffset _previousAt;
@@ -28,9 +28,9 @@ public sealed class ProcessSampler
 
     public ProcessSampler(GpuEngineSampler gpu, ProcessNetworkAggregator net, TimeProvider time)
     {
-        this.gpu = gpu;
-        this.net = net;
-        this.time = time;
+        _gpu = gpu;
+        _net = net;
+        _time = time;
         _ownPid = Environment.ProcessId;
         _previousCpu = [];
         _previousAt = time.GetUtcNow();
@@ -38,15 +38,15 @@ public sealed class ProcessSampler
 
     public ProcessTops Sample()
     {
-        var now = time.GetUtcNow();
+        var now = _time.GetUtcNow();
         // Elapsed is wall-clock time since the previous call; the first call measures from
         // construction, but every process has no earlier CPU time then, so all first-sample CPU
         // values are 0.
         var elapsed = now - _previousAt;
         _previousAt = now;
 
-        var gpus = gpu.SampleByPid();
-        var nets = net.Rates(TimeSpan.FromSeconds(5)).ToDictionary(r => r.Pid, r => r.Down + r.Up);
+        var gpus = _gpu.SampleByPid();
+        var nets = _net.Rates(TimeSpan.FromSeconds(5)).ToDictionary(r => r.Pid, r => r.Down + r.Up);
         var rows = new List<ProcessRow>();
         var snapshot = new Dictionary<int, TimeSpan>();
         var names = new Dictionary<int, string>();

@@ -37,7 +37,7 @@ public partial class App : Application {
 		if (smokeIndex >= 0 && smokeIndex + 1 < e.Args.Length) {
 			var smokePaths = new AppPaths(Path.Combine(Path.GetTempPath(), "PCHub-update-smoke"));
 			smokePaths.EnsureCreated();
-			JsonStore.Save(smokePaths.SettingsFile, new AppSettings(1000, "1.1.1.1", true, false, 90d, 85d, "tray", e.Args[smokeIndex + 1], true, ""));
+			JsonStore.Save(smokePaths.SettingsFile, new AppSettings(UpdateSource: e.Args[smokeIndex + 1]));
 
 			var smokeHost = new AppHost(smokePaths, Dispatcher);
 			var installed = false;
@@ -46,7 +46,7 @@ public partial class App : Application {
 			// Task.Run keeps continuations off the UI thread that GetResult blocks, which avoids a
 			// deadlock.
 			var found = Task.Run(() => smokeHost.Updates.CheckAsync(true)).GetAwaiter().GetResult();
-			if (found & smokeInstall)
+			if (found && smokeInstall)
 				Task.Run(() => smokeHost.Updates.InstallAsync()).GetAwaiter().GetResult();
 
 			File.WriteAllText(Path.Combine(smokePaths.LogsDir, "update-smoke.txt"),
@@ -122,12 +122,12 @@ public partial class App : Application {
 		// The saved startup mode applies only to autostart and tray launches.
 		var mode = e.Args.Contains("--autostart") || e.Args.Contains("--tray")
 			? _host.Settings.StartupMode
-			: "window";
+			: AppSettings.StartupModes.Window;
 		// The window stays unshown, so Loaded and WebView2 setup wait for the first show.
-		if (mode == "tray")
+		if (mode == AppSettings.StartupModes.Tray)
 			return;
 
-		if (mode == "minimized") {
+		if (mode == AppSettings.StartupModes.Minimized) {
 			_window.WindowState = WindowState.Minimized;
 			_window.Show();
 			return;

@@ -65,7 +65,7 @@ public partial class MainWindow : Window {
 
 	private void UpdateVisibility() {
 		// Minimized counts as hidden, the same as hiding to the tray.
-		bool visible = IsVisible && !(WindowState == WindowState.Minimized);
+		bool visible = IsVisible && WindowState != WindowState.Minimized;
 		// Only a change triggers a suspend or resume.
 		if (visible == _host.Bridge.IsVisible)
 			return;

@@ -49,7 +49,7 @@ public sealed class AppHost : IDisposable
         // When the settings file cannot be loaded, these defaults are used; Normalize then applies
         // the same rules as to settings coming from the UI.
         _settings = JsonStore.Load<AppSettings>(paths.SettingsFile,
-            () => new AppSettings(1000, "1.1.1.1", true, false, 90d, 85d, "tray", "", true, "")).Normalize();
+            () => new AppSettings()).Normalize();
         // Must run before any Texts.T call below, otherwise the startup activity entries are
         // written in the wrong language.
         ApplyLanguage();

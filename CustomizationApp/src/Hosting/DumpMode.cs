@@ -26,7 +26,7 @@ public static class DumpMode
         TimeProvider clock = TimeProvider.System;
         // Fixed settings for the dump, so the output doesn't depend on what the user has saved;
         // the network source and public IP service read this same instance.
-        AppSettings settings = new(1000, "1.1.1.1", true, false, 90, 85, "tray", "", true, "");
+        AppSettings settings = new();
 
         // Collector failures are gathered here and printed under their own heading instead of
         // ending the dump.

@@ -64,7 +64,7 @@ public sealed class UpdateService : IDisposable
         _log = log;
         _paths = paths;
         _time = time;
-        _publicKey = publicKeyPem ?? "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAETf7JzdKF0K5VKkiAqThgC/Psk9OC\nzwwVAu+GmhAtiLxX9BrufMLrBFFSrjQYsNryxU+D0Kef1EUug7mSH9YOkw==\n-----END PUBLIC KEY-----";
+        _publicKey = publicKeyPem ?? UpdateKeys.PublicKeyPem;
         _state = JsonStore.Load(StateFile, () => new State());
         _status = new UpdateStatusInfo("idle", CurrentVersion, null, null, null, null, _state.LastCheck);
         // The first automatic check runs two minutes after start, then hourly; each tick still

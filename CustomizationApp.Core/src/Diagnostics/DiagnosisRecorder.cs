@@ -5,7 +5,7 @@ using CustomizationApp.Core.Sensors;
 namespace CustomizationApp.Core.Diagnostics;
 
 /// <summary>
-/// 샘플·마커를 쌓고 부분(증분) JSONL 줄을 흘려보낸다 — .spec/diagnosis-history.md §3.2 v2.
+/// 샘플·마커를 쌓고 부분(증분) JSONL 줄을 흘려보낸다.
 /// 줄 형식: {"type":"header",...} / {"type":"sample",...} / {"type":"marker",...}.
 /// 헤더는 첫 샘플·마커 때 나간다.
 /// </summary>

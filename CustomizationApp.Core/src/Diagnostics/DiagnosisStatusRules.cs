@@ -1,7 +1,7 @@
 namespace CustomizationApp.Core.Diagnostics;
 
 /// <summary>
-/// 진단 종료 상태 판정 — .spec/diagnosis-history.md §7.3.
+/// 진단 종료 상태 판정.
 /// stress 중단이 가장 먼저, 그다음 앱 종료가 명시적 종료보다 우선한다.
 /// </summary>
 public static class DiagnosisStatusRules

@@ -1,6 +1,6 @@
 namespace CustomizationApp.Core.Diagnostics;
 
-/// <summary>이름 유일화 — .spec/diagnosis-history.md §3.3.</summary>
+/// <summary>이름 유일화.</summary>
 public static class HardwareNames
 {
     public static IReadOnlyList<string> Unique(IReadOnlyList<(string Id, string Name)> items)

@@ -14,7 +14,7 @@ public sealed record StressResult(
     double ThrottleS,
     string AbortReason);
 
-/// <summary>진단기록 1건. 현재 스펙(.spec/diagnosis-history.md §3.3 v2).</summary>
+/// <summary>진단기록 1건.</summary>
 public sealed record DiagnosisRecord(
     int Version,
     string Id,

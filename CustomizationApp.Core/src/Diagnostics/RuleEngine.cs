@@ -4,13 +4,13 @@ using CustomizationApp.Core.Localization;
 namespace CustomizationApp.Core.Diagnostics;
 
 /// <summary>
-/// Regelmodul (REQ-Diag 4.1/5.4): wertet Serien, Marker und (v2) das
+/// Regelmodul: wertet Serien, Marker und das
 /// Diagnose-Ziel aus und liefert Befunde plus Kurzfazit. Bewertet NIE "falsch" —
 /// nur begruendbare Beobachtungen mit Indiz-Vokabular. Rein & deterministisch.
 /// </summary>
 public static class RuleEngine
 {
-    /// <summary>Marker "belegt" Befunde im naechsten Umfeld (REQ-Diag 4.2).</summary>
+    /// <summary>Marker "belegt" Befunde im naechsten Umfeld.</summary>
     private const long MarkerWindowMs = 5000;
 
     private const string OwnProcess = "PCHub"; // eigene App: unter Last erwartet
@@ -143,7 +143,7 @@ public static class RuleEngine
                          .Select(p => (double?)p.CpuPercent).DefaultIfEmpty(0).Max())
                     .Spans(v => v >= 50, 15), load && name == OwnProcess);
 
-        // --- Ziel-Last: Ziel ausgelastet / weg (REQ-Diag 4.3) ---
+        // --- Ziel-Last: Ziel ausgelastet / weg ---
         if (config.Target is { } tgt)
         {
             // A share of total CPU equal to 90% of one logical core, e.g. 8 cores gives 11.25%.
@@ -168,7 +168,7 @@ public static class RuleEngine
             }
         }
 
-        // --- Marker (REQ-Diag 4.2): belegt Befunde / faengt Rest ---
+        // --- Marker: belegt Befunde / faengt Rest ---
         var spanned = f.Where(x => x.Severity == Severity.Indication)
             .SelectMany(x => x.Spans).ToList();
         foreach (var m in markers)
@@ -201,7 +201,7 @@ public static class RuleEngine
         }
     }
 
-    /// <summary>Kurzfazit (REQ-Diag 4.1). Nur Befunde ohne Last-Erklaerung.</summary>
+    /// <summary>Kurzfazit. Nur Befunde ohne Last-Erklaerung.</summary>
     public static string Conclusion(IReadOnlyList<Finding> findings)
     {
         // Only Indication findings not explained by load count toward the conclusion.
@@ -226,6 +226,6 @@ public static class RuleEngine
         return markers.Any(m => m.T >= start - MarkerWindowMs && m.T <= end + MarkerWindowMs);
     }
 
-    // Wert am Kanal-Index (REQ diag-monitoring 4.1/4.4)
+    // Wert am Kanal-Index
     internal static double? ValueAt(Sample s, int? i) => i is { } k && k < s.V.Length ? s.V[k] : null;
 }

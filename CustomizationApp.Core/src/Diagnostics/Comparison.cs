@@ -67,8 +67,8 @@ public static class Comparison
         {
             // Only the first availability entry, the processor load row from Build, decides the
             // valid-sample warning, triggered below 80 % valid.
-            var id = r.Details.Availability.FirstOrDefault();
-            if (id is { Total: > 0 } && id.Valid < 0.8 * id.Total)
+            var cpuLoad = r.Details.Availability.FirstOrDefault();
+            if (cpuLoad is { Total: > 0 } && cpuLoad.Valid < 0.8 * cpuLoad.Total)
                 warnings.Add(Texts.T("cmp.fewValid", side));
         }
         // This fixed note is always added last.

@@ -173,8 +173,8 @@ public sealed class DiagnosisStore
             // instead of failing the whole file.
             try { doc = JsonDocument.Parse(line); } catch (JsonException) { continue; }
             using var _ = doc;   // returns the document's pooled buffers after this line
-            var tEl = doc.RootElement.TryGetProperty("type", out var te) ? te.GetString() : null;
-            switch (tEl)
+            var type = doc.RootElement.TryGetProperty("type", out var te) ? te.GetString() : null;
+            switch (type)
             {
                 case "header":
                     cfg = doc.RootElement.GetProperty("config").Deserialize<DiagnosisConfig>(Json);
